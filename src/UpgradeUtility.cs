@@ -5,7 +5,6 @@ namespace PSPackage
     using Microsoft.Xrm.Sdk.Query;
     using System;
     using System.Collections.Generic;
-    using Microsoft.Xrm.Sdk.WebServiceClient;
     using Microsoft.Crm.Sdk.Messages;
 
     /// <summary>

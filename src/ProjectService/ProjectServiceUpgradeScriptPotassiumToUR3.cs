@@ -1,7 +1,6 @@
 using Microsoft.Dynamics.ProjectService.Common.Extensions;
 using Microsoft.Dynamics.ProjectService.Common.Repository;
 using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Metadata.Query;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Tooling.Connector;
 using Microsoft.Xrm.Tooling.PackageDeployment.CrmPackageExtentionBase;

@@ -4,6 +4,7 @@ namespace PSPackage.Upgrade
     using Microsoft.Xrm.Sdk;
     using Microsoft.Xrm.Sdk.Query;
     using crm;
+    using Microsoft.Dynamics.ProjectService.Plugins;
     using System;
     using System.Collections.Generic;
     using System.Linq;

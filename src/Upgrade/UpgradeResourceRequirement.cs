@@ -405,7 +405,7 @@ namespace PSPackage.Upgrade
                 var bookingDetails = relResult.Select(ent =>
                 {
                     var detail = new crm.BookableResourceBooking();
-                    detail.Id = (Guid)ent.Attributes["bookableresourcebookingid"];
+                    detail.Id = (Guid)((AliasedValue)ent.Attributes["bookableresourcebookingid"]).Value;
                     // The requirement id comes from the aliased link column, so it is unwrapped
                     // from AliasedValue before use.
                     detail.msdyn_ResourceRequirement = new EntityReference(crm.ResourceRequirement.EntityLogicalName, (Guid)((AliasedValue)ent.Attributes["resourcerequirementid"]).Value);
@@ -481,7 +481,7 @@ namespace PSPackage.Upgrade
                 var bookingDetails = relResult.Select(ent =>
                 {
                     var detail = new crm.BookableResourceBooking();
-                    detail.Id = (Guid)ent.Attributes["bookableresourcebookingid"];
+                    detail.Id = (Guid)((AliasedValue)ent.Attributes["bookableresourcebookingid"]).Value;
                     // Points each booking at its project's primary requirement, looked up through
                     // the header's aliased project reference.
                     detail.msdyn_ResourceRequirement = new EntityReference(crm.ResourceRequirement.EntityLogicalName, projectPrimaryRequirements[(EntityReference)((AliasedValue)ent.Attributes["headerprojectid"]).Value].Id);

@@ -1,6 +1,5 @@
 using Microsoft.Dynamics.ProjectService.Common.Extensions;
 using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Metadata.Query;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Tooling.Connector;
 using System;

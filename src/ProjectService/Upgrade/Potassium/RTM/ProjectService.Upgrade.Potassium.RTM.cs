@@ -6,7 +6,6 @@ namespace PSPackage.ProjectService.Upgrade.Potassium.RTM
     using Microsoft.Xrm.Sdk.Query;
     using crm;
     using Microsoft.Xrm.Tooling.Connector;
-    using Common.Repository;
     using System.Diagnostics;
     using Microsoft.Dynamics.ProjectService.Common.Extensions;
     using System;
@@ -193,7 +192,7 @@ namespace PSPackage.ProjectService.Upgrade.Potassium.RTM
             return new EstimateLine()
             {
                 Id = estimateLineId,
-                statecode = estimatelineState.Inactive,
+                statecode = EstimateLineState.Inactive,
                 statuscode = estimateline_statuscode.Invalid.ToOptionSetValue()
             };
         }

@@ -1,6 +1,5 @@
 using Microsoft.Dynamics.ProjectService.Common.Repository;
 using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Metadata.Query;
 using Microsoft.Xrm.Sdk.Query;
 using System;
 using System.Collections.Generic;
