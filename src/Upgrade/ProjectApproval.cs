@@ -1,4 +1,3 @@
-using crm = Microsoft.Dynamics.ProjectService.Common.DataContracts;
 using Microsoft.Dynamics.ProjectService.Common.Repository;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -7,6 +6,8 @@ using System.Linq;
 
 namespace PSPackage.Upgrade
 {
+    using crm = Microsoft.Dynamics.ProjectService.Common.DataContracts;
+
     /// <summary>
     /// Fills the submitter on approval records that have neither a submitter nor an approver.
     /// </summary>

@@ -5,12 +5,13 @@ using System.Linq;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Tooling.PackageDeployment.CrmPackageExtentionBase;
-using crm = Microsoft.Dynamics.ProjectService.Common.DataContracts;
 using Microsoft.Dynamics.ProjectService.Plugins;
 using ProjectServiceRepository = Microsoft.Dynamics.ProjectService.Common.Repository;
 
 namespace PSPackage.Upgrade
 {
+    using crm = Microsoft.Dynamics.ProjectService.Common.DataContracts;
+
     /// <summary>
     /// Numbers opportunity lines on work-based opportunities that have no line item number.
     /// </summary>

@@ -2,11 +2,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
-using crm = Microsoft.Dynamics.ProjectService.Common.DataContracts;
 using OpportunityRepository = Microsoft.Dynamics.ProjectService.Common.Repository.OpportunityRepository;
 
 namespace PSPackage.Upgrade
 {
+    using crm = Microsoft.Dynamics.ProjectService.Common.DataContracts;
+
     /// <summary>
     /// Adds one query to the shared repository; the entity name comes from the base class.
     /// </summary>

@@ -1,0 +1,18 @@
+using Microsoft.Xrm.Sdk;
+
+namespace Microsoft.Dynamics.ProjectService.Common.DataContracts
+{
+    /// <summary>
+    /// An opportunity. Early-bound opportunity record.
+    /// </summary>
+    public class Opportunity : Entity
+    {
+        public const string EntityLogicalName = "opportunity";
+
+        public Opportunity() : base(EntityLogicalName)
+        {
+        }
+
+        public OptionSetValue msdyn_ordertype { get { return GetAttributeValue<OptionSetValue>("msdyn_ordertype"); } set { SetAttributeValue("msdyn_ordertype", value); } }
+    }
+}

@@ -1,0 +1,18 @@
+namespace crm
+{
+	using System.Runtime.Serialization;
+	using System.CodeDom.Compiler;
+	
+	
+	[DataContract()]
+	[GeneratedCode("CrmSvcUtil", "7.0.0000.3543")]
+	public enum BookableResourceBooking_StatusCode
+	{
+		
+		[EnumMember()]
+		Active = 1,
+		
+		[EnumMember()]
+		Approved = 2,
+	}
+}

@@ -1,0 +1,15 @@
+namespace crm
+{
+	using System.Runtime.Serialization;
+	using System.CodeDom.Compiler;
+	
+	
+	[DataContract()]
+	[GeneratedCode("CrmSvcUtil", "7.0.0000.3543")]
+	public enum requirementresourcepreference_msdyn_preferencetype
+	{
+		
+		[EnumMember()]
+		Resource = 192350000,
+	}
+}
