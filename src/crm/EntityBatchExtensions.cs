@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
@@ -16,11 +15,6 @@ namespace crm
         /// </summary>
         public static Dictionary<int, ExecuteMultipleRequest> AsUpdateBatches(this IEnumerable<Entity> entities, int size)
         {
-            if (size < 1)
-            {
-                throw new ArgumentOutOfRangeException(nameof(size), "A batch holds at least one request.");
-            }
-
             var batches = new Dictionary<int, ExecuteMultipleRequest>();
             var count = 0;
             foreach (var entity in entities)
