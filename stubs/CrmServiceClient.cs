@@ -1,6 +1,6 @@
 // Stand-in for the organization connector (Microsoft.Xrm.Tooling.Connector): CrmServiceClient is a
-// small working organization held in memory and kept in a JSON file (see DESIGN.md, "The
-// organization file"); its queries are answered by OrganizationQuery.cs.
+// small working organization held in memory and kept in a JSON file (its form is in README.md,
+// "The organization file"); its queries are answered by OrganizationQuery.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
