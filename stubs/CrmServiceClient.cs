@@ -45,8 +45,8 @@ public class CrmDataTypeWrapper
 
 /// <summary>
 /// The organization: "Url=&lt;path&gt;" names its JSON file, read at construction (missing = empty)
-/// and rewritten after every change. Execute carries out Create, Update, Delete, Retrieve,
-/// RetrieveMultiple, ExecuteMultiple, ExecuteTransaction, RetrieveEntity and SetState; any other
+/// and rewritten after every change. Execute carries out Update, Retrieve, ExecuteMultiple,
+/// ExecuteTransaction, RetrieveEntity and SetState; any other
 /// request (PublishXml, named actions) is written as one line to standard error and answered
 /// with an empty response.
 /// </summary>
@@ -124,20 +124,12 @@ public class CrmServiceClient : IOrganizationService
         var p = request.Parameters;
         switch (request.RequestName)
         {
-            case "Create":
-                return Respond(new CreateResponse(), "id", Create((Entity)p["Target"]));
             case "Update":
                 Update((Entity)p["Target"]);
                 return Respond(new UpdateResponse(), null, null);
-            case "Delete":
-                var target = (EntityReference)p["Target"];
-                Delete(target.LogicalName, target.Id);
-                return Respond(new DeleteResponse(), null, null);
             case "Retrieve":
                 var reference = (EntityReference)p["Target"];
                 return Respond(new RetrieveResponse(), "Entity", Retrieve(reference.LogicalName, reference.Id, (ColumnSet)p["ColumnSet"]));
-            case "RetrieveMultiple":
-                return Respond(new RetrieveMultipleResponse(), "EntityCollection", RetrieveMultiple((QueryBase)p["Query"]));
             case "ExecuteMultiple":
                 return ExecuteMultiple((ExecuteMultipleRequest)request);
             case "ExecuteTransaction":
@@ -148,7 +140,7 @@ public class CrmServiceClient : IOrganizationService
                 {
                     throw new InvalidOperationException($"Could not find an entity with name {name}.");
                 }
-                return Respond(new RetrieveEntityResponse(), "EntityMetadata", new EntityMetadata { LogicalName = name, ObjectTypeCode = code });
+                return Respond(new RetrieveEntityResponse(), "EntityMetadata", new EntityMetadata { ObjectTypeCode = code });
             case "SetState":
                 var moniker = (EntityReference)p["EntityMoniker"];
                 var record = Get(moniker.LogicalName, moniker.Id);

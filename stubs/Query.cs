@@ -34,10 +34,6 @@ public abstract class QueryBase
 
 public class FetchExpression : QueryBase
 {
-    public FetchExpression()
-    {
-    }
-
     public FetchExpression(string query)
     {
         Query = query;
@@ -70,15 +66,6 @@ public class QueryExpression : QueryBase
     public DataCollection<LinkEntity> LinkEntities { get; private set; }
 
     public PagingInfo PageInfo { get; set; }
-
-    public int? TopCount { get; set; }
-
-    public bool NoLock { get; set; }
-
-    public LinkEntity AddLink(string linkToEntityName, string linkFromAttributeName, string linkToAttributeName)
-    {
-        return AddLink(linkToEntityName, linkFromAttributeName, linkToAttributeName, JoinOperator.Inner);
-    }
 
     public LinkEntity AddLink(string linkToEntityName, string linkFromAttributeName, string linkToAttributeName, JoinOperator joinOperator)
     {
@@ -241,6 +228,4 @@ public class PagingInfo
     public int Count { get; set; }
 
     public string PagingCookie { get; set; }
-
-    public bool ReturnTotalRecordCount { get; set; }
 }

@@ -19,11 +19,6 @@ namespace Microsoft.Xrm.Sdk
                 Add(item);
             }
         }
-
-        public void AddRange(params T[] items)
-        {
-            AddRange((IEnumerable<T>)items);
-        }
     }
 
     /// <summary>Attribute name to value; the indexer throws KeyNotFoundException when absent.</summary>
@@ -159,10 +154,6 @@ namespace Microsoft.Xrm.Sdk
 
     public class OptionSetValue
     {
-        public OptionSetValue()
-        {
-        }
-
         public OptionSetValue(int value)
         {
             Value = value;
@@ -183,10 +174,6 @@ namespace Microsoft.Xrm.Sdk
 
     public class Money
     {
-        public Money()
-        {
-        }
-
         public Money(decimal value)
         {
             Value = value;
@@ -327,28 +314,12 @@ namespace Microsoft.Xrm.Sdk.Metadata
 {
     public class EntityMetadata
     {
-        public string LogicalName { get; set; }
-
         public int? ObjectTypeCode { get; set; }
     }
 }
 
 namespace Microsoft.Xrm.Sdk.Messages
 {
-    public class CreateRequest : OrganizationRequest
-    {
-        public CreateRequest() : base("Create")
-        {
-        }
-
-        public Entity Target { get => Get<Entity>("Target"); set => this["Target"] = value; }
-    }
-
-    public class CreateResponse : OrganizationResponse
-    {
-        public Guid id => Get<Guid>("id");
-    }
-
     public class UpdateRequest : OrganizationRequest
     {
         public UpdateRequest() : base("Update")
@@ -359,19 +330,6 @@ namespace Microsoft.Xrm.Sdk.Messages
     }
 
     public class UpdateResponse : OrganizationResponse
-    {
-    }
-
-    public class DeleteRequest : OrganizationRequest
-    {
-        public DeleteRequest() : base("Delete")
-        {
-        }
-
-        public EntityReference Target { get => Get<EntityReference>("Target"); set => this["Target"] = value; }
-    }
-
-    public class DeleteResponse : OrganizationResponse
     {
     }
 
@@ -389,20 +347,6 @@ namespace Microsoft.Xrm.Sdk.Messages
     public class RetrieveResponse : OrganizationResponse
     {
         public Entity Entity => Get<Entity>("Entity");
-    }
-
-    public class RetrieveMultipleRequest : OrganizationRequest
-    {
-        public RetrieveMultipleRequest() : base("RetrieveMultiple")
-        {
-        }
-
-        public QueryBase Query { get => Get<QueryBase>("Query"); set => this["Query"] = value; }
-    }
-
-    public class RetrieveMultipleResponse : OrganizationResponse
-    {
-        public EntityCollection EntityCollection => Get<EntityCollection>("EntityCollection");
     }
 
     public class ExecuteMultipleRequest : OrganizationRequest
