@@ -150,7 +150,8 @@ namespace PSPackage.Upgrade
 					"msdyn_scheduledstart",
 					"msdyn_scheduledend",
 					"msdyn_autoscheduling",
-					"msdyn_wbsid"
+					"msdyn_wbsid",
+					"msdyn_resourceorganizationalunitid"
 				);
 			// Tasks already flagged as line tasks are never picked up again, so rerunning the
 			// upgrade does not split children.

@@ -321,7 +321,7 @@ namespace PSPackage.Upgrade
 
             var qe = new QueryExpression(crm.Project.EntityLogicalName);
 
-            qe.ColumnSet = new ColumnSet("msdyn_subject", "msdyn_istemplate");
+            qe.ColumnSet = new ColumnSet("msdyn_subject", "msdyn_istemplate", "msdyn_scheduledstart", "msdyn_scheduledend", "msdyn_calendarid");
 
             // Template projects are excluded, so they get no primary requirement.
             qe.Criteria.AddCondition("msdyn_istemplate", ConditionOperator.Equal, false);

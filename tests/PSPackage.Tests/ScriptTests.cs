@@ -22,7 +22,9 @@ namespace PSPackage.Tests
             var open = service.Add("msdyn_projectapproval", ("msdyn_bookableresource", Scripts.Ref("bookableresource", resource)));
             var approved = service.Add("msdyn_projectapproval", ("msdyn_bookableresource", Scripts.Ref("bookableresource", resource)),
                 ("msdyn_approvedby", Scripts.Ref("systemuser", Guid.NewGuid())));
-            var project = Scripts.AddProject(service, "Website");
+            var (start, end) = (new DateTime(2017, 3, 1, 8, 0, 0, DateTimeKind.Utc), new DateTime(2017, 6, 30, 17, 0, 0, DateTimeKind.Utc));
+            var project = service.Add("msdyn_project", ("msdyn_subject", "Website"), ("msdyn_istemplate", false),
+                ("msdyn_scheduledstart", start), ("msdyn_scheduledend", end), ("msdyn_calendarid", "calendar-1"));
             service.Add("msdyn_project", ("msdyn_subject", "Template"), ("msdyn_istemplate", true));
             var role = Scripts.Ref("bookableresourcecategory", Guid.NewGuid());
             var requirement = service.Add("msdyn_resourcerequirement", ("msdyn_name", "Resource Requirement"),
@@ -43,6 +45,7 @@ namespace PSPackage.Tests
             var primary = Assert.Single(requirements, r => r.GetAttributeValue<bool?>("msdyn_isprimary") == true);
             Assert.Equal(project, Scripts.RefId(primary, "msdyn_projectid"));
             Assert.Equal("Website", primary["msdyn_name"]);
+            Assert.Equal((start, end, "calendar-1"), (primary.GetAttributeValue<DateTime>("msdyn_fromdate"), primary.GetAttributeValue<DateTime>("msdyn_todate"), primary["msdyn_calendarid"]));
             Assert.Equal("Website", service.Get("msdyn_resourcerequirement", requirement)["msdyn_name"]);
             var migrated = Assert.Single(service.All("msdyn_requirementcharacteristic"));
             Assert.Equal((requirement, characteristic.Id), (Scripts.RefId(migrated, "msdyn_resourcerequirement"), Scripts.RefId(migrated, "msdyn_characteristic")));
@@ -82,7 +85,8 @@ namespace PSPackage.Tests
             var service = Organization.Create(Scripts.RequirementEntities);
             var project = Scripts.AddProject(service, "Website");
             var role = Scripts.Ref("bookableresourcecategory", Guid.NewGuid());
-            var (assigned, assignment) = Scripts.AddTasks(service, project, role);
+            var unit = Scripts.Ref("msdyn_organizationalunit", Guid.NewGuid());
+            var (assigned, assignment) = Scripts.AddTasks(service, project, role, unit);
 
             Scripts.Run(service, "1.1.0.61");
 
@@ -94,6 +98,7 @@ namespace PSPackage.Tests
             Assert.Equal(child.Id, Scripts.RefId(service.Get("msdyn_resourceassignment", assignment), "msdyn_taskid"));
             var split = children.Where(c => c.Id != child.Id).OrderBy(c => (string)c["msdyn_wbsid"]).ToList();
             Assert.Equal(new[] { "2.1", "2.2" }, split.Select(c => (string)c["msdyn_wbsid"]));
+            Assert.All(children, c => Assert.Equal(unit.Id, Scripts.RefId(c, "msdyn_resourceorganizationalunitid")));
             Assert.All(split, c => Assert.Equal((4.0, true, role.Id), (c.GetAttributeValue<double>("msdyn_effort"), c.GetAttributeValue<bool>("msdyn_islinetask"), Scripts.RefId(c, "msdyn_resourcecategory"))));
             Assert.All(tasks.Where(t => !t.Contains("msdyn_parenttask")), t => Assert.Equal((bool?)false, t.GetAttributeValue<bool?>("msdyn_islinetask")));
         }
@@ -252,15 +257,15 @@ namespace PSPackage.Tests
             return (header, booking);
         }
 
-        /// <summary>Task "1" with one assignment, and task "2" with the role, 2 resources and 8 hours.</summary>
-        public static (Guid Task, Guid Assignment) AddTasks(IOrganizationService service, Guid project, EntityReference role)
+        /// <summary>Task "1" with one assignment, and task "2" with the role, 2 resources and 8 hours, both of the unit.</summary>
+        public static (Guid Task, Guid Assignment) AddTasks(IOrganizationService service, Guid project, EntityReference role, EntityReference unit)
         {
             var projectRef = Ref("msdyn_project", project);
             var task = service.Add("msdyn_projecttask", ("msdyn_subject", "Design"), ("msdyn_project", projectRef), ("msdyn_wbsid", "1"),
-                ("msdyn_numberofresources", 1), ("msdyn_effort", 8.0));
+                ("msdyn_numberofresources", 1), ("msdyn_effort", 8.0), ("msdyn_resourceorganizationalunitid", unit));
             var assignment = service.Add("msdyn_resourceassignment", ("msdyn_taskid", Ref("msdyn_projecttask", task)));
             service.Add("msdyn_projecttask", ("msdyn_subject", "Build"), ("msdyn_project", projectRef), ("msdyn_wbsid", "2"),
-                ("msdyn_numberofresources", 2), ("msdyn_effort", 8.0), ("msdyn_resourcecategory", role));
+                ("msdyn_numberofresources", 2), ("msdyn_effort", 8.0), ("msdyn_resourcecategory", role), ("msdyn_resourceorganizationalunitid", unit));
             return (task, assignment);
         }
 
