@@ -18,9 +18,7 @@ namespace Microsoft.Xrm.Tooling.PackageDeployment.CrmPackageExtentionBase
     {
         Working,
         Complete,
-        Failed,
-        Warning,
-        Unknown
+        Failed
     }
 
     /// <summary>Writes each entry as one line to standard output.</summary>
@@ -47,30 +45,9 @@ namespace Microsoft.Xrm.Tooling.PackageDeployment.CrmPackageExtentionBase
         }
     }
 
-    /// <summary>What the package host calls on a package it found.</summary>
+    /// <summary>The type the package host finds packages by.</summary>
     public interface IImportExtensions
     {
-        CrmServiceClient CrmSvc { get; set; }
-
-        TraceLogger PackageLog { get; set; }
-
-        string GetImportPackageDataFolderName { get; }
-
-        string GetImportPackageDescriptionText { get; }
-
-        string GetLongNameOfImport { get; }
-
-        string GetNameOfImport(bool plural);
-
-        void InitializeCustomExtension();
-
-        bool BeforeImportStage();
-
-        ApplicationRecord BeforeApplicationRecordImport(ApplicationRecord app);
-
-        void RunSolutionUpgradeMigrationStep(string solutionName, string oldVersion, string newVersion, Guid oldSolutionId, Guid newSolutionId);
-
-        bool AfterPrimaryImport();
     }
 
     public abstract class ImportExtension : IImportExtensions

@@ -4,228 +4,222 @@ using System;
 using System.Collections;
 using System.Linq;
 
-namespace Microsoft.Xrm.Sdk.Query;
-
-public enum ConditionOperator
+namespace Microsoft.Xrm.Sdk.Query
 {
-    Equal,
-    NotEqual,
-    Null,
-    NotNull,
-    In,
-    BeginsWith
-}
-
-public enum LogicalOperator
-{
-    And,
-    Or
-}
-
-public enum JoinOperator
-{
-    Inner,
-    LeftOuter
-}
-
-public abstract class QueryBase
-{
-}
-
-public class FetchExpression : QueryBase
-{
-    public FetchExpression(string query)
+    public enum ConditionOperator
     {
-        Query = query;
+        Equal,
+        NotEqual,
+        Null,
+        NotNull,
+        In,
+        BeginsWith
     }
 
-    public string Query { get; set; }
-}
-
-public class QueryExpression : QueryBase
-{
-    public QueryExpression()
+    public enum LogicalOperator
     {
-        ColumnSet = new ColumnSet();
-        Criteria = new FilterExpression();
-        LinkEntities = new DataCollection<LinkEntity>();
-        PageInfo = new PagingInfo();
+        And,
+        Or
     }
 
-    public QueryExpression(string entityName) : this()
+    public enum JoinOperator
     {
-        EntityName = entityName;
+        Inner
     }
 
-    public string EntityName { get; set; }
-
-    public ColumnSet ColumnSet { get; set; }
-
-    public FilterExpression Criteria { get; set; }
-
-    public DataCollection<LinkEntity> LinkEntities { get; private set; }
-
-    public PagingInfo PageInfo { get; set; }
-
-    public LinkEntity AddLink(string linkToEntityName, string linkFromAttributeName, string linkToAttributeName, JoinOperator joinOperator)
-    {
-        var link = new LinkEntity(EntityName, linkToEntityName, linkFromAttributeName, linkToAttributeName, joinOperator);
-        LinkEntities.Add(link);
-        return link;
-    }
-}
-
-public class ColumnSet
-{
-    public ColumnSet()
-    {
-        Columns = new DataCollection<string>();
-    }
-
-    public ColumnSet(bool allColumns) : this()
-    {
-        AllColumns = allColumns;
-    }
-
-    public ColumnSet(params string[] columns) : this()
-    {
-        Columns.AddRange(columns);
-    }
-
-    public bool AllColumns { get; set; }
-
-    public DataCollection<string> Columns { get; private set; }
-
-    public void AddColumn(string column)
-    {
-        Columns.Add(column);
-    }
-
-    public void AddColumns(params string[] columns)
-    {
-        Columns.AddRange(columns);
-    }
-}
-
-public class FilterExpression
-{
-    public FilterExpression()
-    {
-        Conditions = new DataCollection<ConditionExpression>();
-        Filters = new DataCollection<FilterExpression>();
-    }
-
-    public FilterExpression(LogicalOperator filterOperator) : this()
-    {
-        FilterOperator = filterOperator;
-    }
-
-    public LogicalOperator FilterOperator { get; set; }
-
-    public DataCollection<ConditionExpression> Conditions { get; private set; }
-
-    public DataCollection<FilterExpression> Filters { get; private set; }
-
-    public void AddCondition(ConditionExpression condition)
-    {
-        Conditions.Add(condition);
-    }
-
-    public void AddCondition(string attributeName, ConditionOperator conditionOperator, params object[] values)
-    {
-        Conditions.Add(new ConditionExpression(attributeName, conditionOperator, values));
-    }
-
-    public void AddFilter(FilterExpression childFilter)
-    {
-        Filters.Add(childFilter);
-    }
-}
-
-public class ConditionExpression
-{
-    public ConditionExpression()
-    {
-        Values = new DataCollection<object>();
-    }
-
-    public ConditionExpression(string attributeName, ConditionOperator conditionOperator) : this()
-    {
-        AttributeName = attributeName;
-        Operator = conditionOperator;
-    }
-
-    /// <summary>A collection (not a string) given as the single value becomes the list of values.</summary>
-    public ConditionExpression(string attributeName, ConditionOperator conditionOperator, object value)
-        : this(attributeName, conditionOperator, new[] { value })
+    public abstract class QueryBase
     {
     }
 
-    public ConditionExpression(string attributeName, ConditionOperator conditionOperator, params object[] values)
-        : this(attributeName, conditionOperator)
+    public class FetchExpression : QueryBase
     {
-        if (values != null && values.Length == 1 && values[0] is IEnumerable list && !(values[0] is string))
+        public FetchExpression(string query)
         {
-            values = list.Cast<object>().ToArray();
+            Query = query;
         }
-        if (values != null)
+
+        public string Query { get; set; }
+    }
+
+    public class QueryExpression : QueryBase
+    {
+        public QueryExpression()
         {
-            Values.AddRange(values);
+            ColumnSet = new ColumnSet();
+            Criteria = new FilterExpression();
+            LinkEntities = new DataCollection<LinkEntity>();
+            PageInfo = new PagingInfo();
+        }
+
+        public QueryExpression(string entityName) : this()
+        {
+            EntityName = entityName;
+        }
+
+        public string EntityName { get; set; }
+
+        public ColumnSet ColumnSet { get; set; }
+
+        public FilterExpression Criteria { get; set; }
+
+        public DataCollection<LinkEntity> LinkEntities { get; private set; }
+
+        public PagingInfo PageInfo { get; set; }
+
+        public LinkEntity AddLink(string linkToEntityName, string linkFromAttributeName, string linkToAttributeName, JoinOperator joinOperator)
+        {
+            var link = new LinkEntity(EntityName, linkToEntityName, linkFromAttributeName, linkToAttributeName, joinOperator);
+            LinkEntities.Add(link);
+            return link;
         }
     }
 
-    public string EntityName { get; set; }
-
-    public string AttributeName { get; set; }
-
-    public ConditionOperator Operator { get; set; }
-
-    public DataCollection<object> Values { get; private set; }
-}
-
-public class LinkEntity
-{
-    public LinkEntity()
+    public class ColumnSet
     {
-        Columns = new ColumnSet();
-        LinkCriteria = new FilterExpression();
-        LinkEntities = new DataCollection<LinkEntity>();
+        public ColumnSet()
+        {
+            Columns = new DataCollection<string>();
+        }
+
+        public ColumnSet(bool allColumns) : this()
+        {
+            AllColumns = allColumns;
+        }
+
+        public ColumnSet(params string[] columns) : this()
+        {
+            Columns.AddRange(columns);
+        }
+
+        public bool AllColumns { get; set; }
+
+        public DataCollection<string> Columns { get; private set; }
+
+        public void AddColumn(string column)
+        {
+            Columns.Add(column);
+        }
+
+        public void AddColumns(params string[] columns)
+        {
+            Columns.AddRange(columns);
+        }
     }
 
-    public LinkEntity(string linkFromEntityName, string linkToEntityName, string linkFromAttributeName, string linkToAttributeName, JoinOperator joinOperator)
-        : this()
+    public class FilterExpression
     {
-        LinkFromEntityName = linkFromEntityName;
-        LinkToEntityName = linkToEntityName;
-        LinkFromAttributeName = linkFromAttributeName;
-        LinkToAttributeName = linkToAttributeName;
-        JoinOperator = joinOperator;
+        public FilterExpression()
+        {
+            Conditions = new DataCollection<ConditionExpression>();
+            Filters = new DataCollection<FilterExpression>();
+        }
+
+        public FilterExpression(LogicalOperator filterOperator) : this()
+        {
+            FilterOperator = filterOperator;
+        }
+
+        public LogicalOperator FilterOperator { get; set; }
+
+        public DataCollection<ConditionExpression> Conditions { get; private set; }
+
+        public DataCollection<FilterExpression> Filters { get; private set; }
+
+        public void AddCondition(ConditionExpression condition)
+        {
+            Conditions.Add(condition);
+        }
+
+        public void AddCondition(string attributeName, ConditionOperator conditionOperator, params object[] values)
+        {
+            Conditions.Add(new ConditionExpression(attributeName, conditionOperator, values));
+        }
+
+        public void AddFilter(FilterExpression childFilter)
+        {
+            Filters.Add(childFilter);
+        }
     }
 
-    public string LinkFromEntityName { get; set; }
+    public class ConditionExpression
+    {
+        public ConditionExpression()
+        {
+            Values = new DataCollection<object>();
+        }
 
-    public string LinkToEntityName { get; set; }
+        public ConditionExpression(string attributeName, ConditionOperator conditionOperator) : this()
+        {
+            AttributeName = attributeName;
+            Operator = conditionOperator;
+        }
 
-    public string LinkFromAttributeName { get; set; }
+        /// <summary>A collection (not a string) given as the single value becomes the list of values.</summary>
+        public ConditionExpression(string attributeName, ConditionOperator conditionOperator, object value)
+            : this(attributeName, conditionOperator, new[] { value })
+        {
+        }
 
-    public string LinkToAttributeName { get; set; }
+        public ConditionExpression(string attributeName, ConditionOperator conditionOperator, params object[] values)
+            : this(attributeName, conditionOperator)
+        {
+            if (values != null && values.Length == 1 && values[0] is IEnumerable list && !(values[0] is string))
+            {
+                values = list.Cast<object>().ToArray();
+            }
+            if (values != null)
+            {
+                Values.AddRange(values);
+            }
+        }
 
-    public JoinOperator JoinOperator { get; set; }
+        public string EntityName { get; set; }
 
-    public string EntityAlias { get; set; }
+        public string AttributeName { get; set; }
 
-    public ColumnSet Columns { get; set; }
+        public ConditionOperator Operator { get; set; }
 
-    public FilterExpression LinkCriteria { get; set; }
+        public DataCollection<object> Values { get; private set; }
+    }
 
-    public DataCollection<LinkEntity> LinkEntities { get; private set; }
-}
+    public class LinkEntity
+    {
+        public LinkEntity()
+        {
+            Columns = new ColumnSet();
+            LinkCriteria = new FilterExpression();
+        }
 
-public class PagingInfo
-{
-    public int PageNumber { get; set; }
+        public LinkEntity(string linkFromEntityName, string linkToEntityName, string linkFromAttributeName, string linkToAttributeName, JoinOperator joinOperator)
+            : this()
+        {
+            LinkToEntityName = linkToEntityName;
+            LinkFromAttributeName = linkFromAttributeName;
+            LinkToAttributeName = linkToAttributeName;
+            JoinOperator = joinOperator;
+        }
 
-    public int Count { get; set; }
+        public string LinkToEntityName { get; set; }
 
-    public string PagingCookie { get; set; }
+        public string LinkFromAttributeName { get; set; }
+
+        public string LinkToAttributeName { get; set; }
+
+        public JoinOperator JoinOperator { get; set; }
+
+        public string EntityAlias { get; set; }
+
+        public ColumnSet Columns { get; set; }
+
+        public FilterExpression LinkCriteria { get; set; }
+    }
+
+    public class PagingInfo
+    {
+        public int PageNumber { get; set; }
+
+        public int Count { get; set; }
+
+        public string PagingCookie { get; set; }
+    }
 }

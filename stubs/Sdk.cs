@@ -24,10 +24,6 @@ namespace Microsoft.Xrm.Sdk
     /// <summary>Attribute name to value; the indexer throws KeyNotFoundException when absent.</summary>
     public class AttributeCollection : Dictionary<string, object>
     {
-        public bool Contains(string key)
-        {
-            return ContainsKey(key);
-        }
     }
 
     public class ParameterCollection : Dictionary<string, object>
@@ -55,7 +51,7 @@ namespace Microsoft.Xrm.Sdk
             Id = id;
         }
 
-        public virtual Guid Id { get; set; }
+        public Guid Id { get; set; }
 
         public string LogicalName { get; set; }
 
@@ -122,8 +118,6 @@ namespace Microsoft.Xrm.Sdk
 
         public string LogicalName { get; set; }
 
-        public string Name { get; set; }
-
         public override bool Equals(object obj)
         {
             var other = obj as EntityReference;
@@ -145,8 +139,6 @@ namespace Microsoft.Xrm.Sdk
 
         public DataCollection<Entity> Entities { get; private set; }
 
-        public string EntityName { get; set; }
-
         public bool MoreRecords { get; set; }
 
         public string PagingCookie { get; set; }
@@ -160,16 +152,6 @@ namespace Microsoft.Xrm.Sdk
         }
 
         public int Value { get; set; }
-
-        public override bool Equals(object obj)
-        {
-            return obj is OptionSetValue other && other.Value == Value;
-        }
-
-        public override int GetHashCode()
-        {
-            return Value;
-        }
     }
 
     public class Money
@@ -180,30 +162,14 @@ namespace Microsoft.Xrm.Sdk
         }
 
         public decimal Value { get; set; }
-
-        public override bool Equals(object obj)
-        {
-            return obj is Money other && other.Value == Value;
-        }
-
-        public override int GetHashCode()
-        {
-            return Value.GetHashCode();
-        }
     }
 
     public class AliasedValue
     {
-        public AliasedValue(string entityLogicalName, string attributeLogicalName, object value)
+        public AliasedValue(object value)
         {
-            EntityLogicalName = entityLogicalName;
-            AttributeLogicalName = attributeLogicalName;
             Value = value;
         }
-
-        public string EntityLogicalName { get; private set; }
-
-        public string AttributeLogicalName { get; private set; }
 
         public object Value { get; private set; }
     }
@@ -244,15 +210,7 @@ namespace Microsoft.Xrm.Sdk
             Results = new ParameterCollection();
         }
 
-        public string ResponseName { get; set; }
-
         public ParameterCollection Results { get; set; }
-
-        public object this[string parameterName]
-        {
-            get { return Results[parameterName]; }
-            set { Results[parameterName] = value; }
-        }
 
         internal T Get<T>(string name)
         {
@@ -262,10 +220,6 @@ namespace Microsoft.Xrm.Sdk
     }
 
     public class OrganizationRequestCollection : DataCollection<OrganizationRequest>
-    {
-    }
-
-    public class OrganizationResponseCollection : DataCollection<OrganizationResponse>
     {
     }
 
@@ -283,10 +237,6 @@ namespace Microsoft.Xrm.Sdk
 
     public class ExecuteMultipleResponseItem
     {
-        public int RequestIndex { get; set; }
-
-        public OrganizationResponse Response { get; set; }
-
         public OrganizationServiceFault Fault { get; set; }
     }
 
@@ -327,10 +277,6 @@ namespace Microsoft.Xrm.Sdk.Messages
         }
 
         public Entity Target { get => Get<Entity>("Target"); set => this["Target"] = value; }
-    }
-
-    public class UpdateResponse : OrganizationResponse
-    {
     }
 
     public class RetrieveRequest : OrganizationRequest
@@ -374,13 +320,6 @@ namespace Microsoft.Xrm.Sdk.Messages
         }
 
         public OrganizationRequestCollection Requests { get => Get<OrganizationRequestCollection>("Requests"); set => this["Requests"] = value; }
-
-        public bool? ReturnResponses { get => Get<bool?>("ReturnResponses"); set => this["ReturnResponses"] = value; }
-    }
-
-    public class ExecuteTransactionResponse : OrganizationResponse
-    {
-        public OrganizationResponseCollection Responses => Get<OrganizationResponseCollection>("Responses");
     }
 
     public class RetrieveEntityRequest : OrganizationRequest
@@ -411,10 +350,6 @@ namespace Microsoft.Crm.Sdk.Messages
         public OptionSetValue State { get => Get<OptionSetValue>("State"); set => this["State"] = value; }
 
         public OptionSetValue Status { get => Get<OptionSetValue>("Status"); set => this["Status"] = value; }
-    }
-
-    public class SetStateResponse : OrganizationResponse
-    {
     }
 
     public class PublishXmlRequest : OrganizationRequest
