@@ -17,13 +17,11 @@ namespace Microsoft.Dynamics.ProjectService.Plugins
 
         public enum State
         {
-            Active = 0,
             Inactive = 1
         }
 
         public enum Status
         {
-            Active = 1,
             Inactive = 2
         }
     }

@@ -29,8 +29,7 @@ namespace Microsoft.Dynamics.ProjectService.Plugins
         /// </summary>
         private static readonly Dictionary<int, string[]> LabelsByLanguage = new Dictionary<int, string[]>
         {
-            { EnglishLanguageCode, new[] { "Resource Requirement", "Hard Book", "Soft Book" } },
-            { 1031, new[] { "Ressourcenanforderung", "Feste Buchung", "Vorläufige Buchung" } }
+            { EnglishLanguageCode, new[] { "Resource Requirement", "Hard Book", "Soft Book" } }
         };
 
         private string[] labels = LabelsByLanguage[EnglishLanguageCode];

@@ -14,7 +14,6 @@ namespace crm
         }
 
         public EntityReference msdyn_Project { get { return GetAttributeValue<EntityReference>("msdyn_project"); } set { SetAttributeValue("msdyn_project", value); } }
-        public OptionSetValue msdyn_transactiontype { get { return GetAttributeValue<OptionSetValue>("msdyn_transactiontype"); } set { SetAttributeValue("msdyn_transactiontype", value); } }
         public Money msdyn_Amount { get { return GetAttributeValue<Money>("msdyn_amount"); } set { SetAttributeValue("msdyn_amount", value); } }
     }
 }

@@ -10,9 +10,6 @@ namespace crm
 	{
 		
 		[EnumMember()]
-		Active = 1,
-		
-		[EnumMember()]
 		Approved = 2,
 	}
 }

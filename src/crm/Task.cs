@@ -1,16 +1,10 @@
-using Microsoft.Xrm.Sdk;
-
 namespace crm
 {
     /// <summary>
-    /// A task activity. Early-bound task record.
+    /// A task activity. Only the aliases that keep Task from naming System.Threading.Tasks.Task
+    /// refer to it.
     /// </summary>
-    public class Task : Entity
+    public class Task
     {
-        public const string EntityLogicalName = "task";
-
-        public Task() : base(EntityLogicalName)
-        {
-        }
     }
 }

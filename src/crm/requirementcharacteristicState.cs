@@ -10,9 +10,6 @@ namespace crm
 	{
 		
 		[EnumMember()]
-		Active = 0,
-		
-		[EnumMember()]
 		Inactive = 1,
 	}
 }

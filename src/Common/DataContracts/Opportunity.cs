@@ -12,7 +12,5 @@ namespace Microsoft.Dynamics.ProjectService.Common.DataContracts
         public Opportunity() : base(EntityLogicalName)
         {
         }
-
-        public OptionSetValue msdyn_ordertype { get { return GetAttributeValue<OptionSetValue>("msdyn_ordertype"); } set { SetAttributeValue("msdyn_ordertype", value); } }
     }
 }

@@ -58,8 +58,8 @@ namespace Microsoft.Dynamics.ProjectService.Common.Extensions
                 return null;
             }
 
-            var start = estimateLine.msdyn_startdate.Value.AsUtc();
-            var end = estimateLine.msdyn_enddate.Value.AsUtc();
+            var start = estimateLine.msdyn_startdate.Value;
+            var end = estimateLine.msdyn_enddate.Value;
             if (end < start)
             {
                 return null;
@@ -85,8 +85,8 @@ namespace Microsoft.Dynamics.ProjectService.Common.Extensions
         {
             return JsonSerializer.Serialize(slices.Select(slice => new
             {
-                start = slice.Start.HasValue ? slice.Start.Value.AsUtc() : (DateTime?)null,
-                end = slice.End.HasValue ? slice.End.Value.AsUtc() : (DateTime?)null,
+                start = slice.Start,
+                end = slice.End,
                 value = slice.Value
             }));
         }

@@ -14,18 +14,9 @@ namespace Microsoft.Dynamics.ProjectService.Common.Extensions
         /// </summary>
         public static DateTime GetLocalEndOfDayInUTC(this DateTime dateTime, TimeZoneInfo timeZoneInfo)
         {
-            var local = TimeZoneInfo.ConvertTimeFromUtc(dateTime.AsUtc(), timeZoneInfo);
+            var local = TimeZoneInfo.ConvertTimeFromUtc(dateTime, timeZoneInfo);
             var localEndOfDay = DateTime.SpecifyKind(local.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Unspecified);
             return TimeZoneInfo.ConvertTimeToUtc(localEndOfDay, timeZoneInfo);
-        }
-
-        /// <summary>
-        /// The instant as UTC: a local time is converted, a time of unspecified kind is taken as
-        /// UTC already (the organization stores UTC).
-        /// </summary>
-        internal static DateTime AsUtc(this DateTime dateTime)
-        {
-            return dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime() : DateTime.SpecifyKind(dateTime, DateTimeKind.Utc);
         }
     }
 }
