@@ -107,12 +107,12 @@ namespace PSPackage.Tests
         public void OpportunityLines_NumbersTheUnnumberedLinesOfWorkBasedOpportunities()
         {
             var service = Organization.Create("opportunityproduct");
-            var workBased = Scripts.AddOpportunity(service, 192350001, 100, null, null);
+            var workBased = Scripts.AddOpportunity(service, 192350001, 700, 100, null, null);
             var other = Scripts.AddOpportunity(service, 192350000, (int?)null);
 
             Scripts.Run(service, "1.2.0.68");
 
-            Assert.Equal(new int?[] { 100, 200, 300 }, Scripts.LineNumbers(service, workBased));
+            Assert.Equal(new int?[] { 100, 700, 800, 900 }, Scripts.LineNumbers(service, workBased));
             Assert.Equal(new int?[] { null }, Scripts.LineNumbers(service, other));
         }
 
@@ -179,6 +179,7 @@ namespace PSPackage.Tests
         {
             var service = Organization.Create("msdyn_project");
             var project = Scripts.AddProject(service, "Website");
+            var empty = Scripts.AddProject(service, "Empty");
             Scripts.AddTaskCost(service, project, 1000m);
             Scripts.AddEstimate(service, project, null, Scripts.Expense, 200m);
             Scripts.AddEstimate(service, project, null, Scripts.Time, 999m);
@@ -188,6 +189,7 @@ namespace PSPackage.Tests
             Scripts.Run(service, "2.3.0.33");
 
             Assert.Equal(new[] { 1000m, 200m, 800m, 50m, 1200m, 850m }, Scripts.Costs(service, project));
+            Assert.Equal(new decimal[6], Scripts.Costs(service, empty));
         }
     }
 

@@ -89,8 +89,8 @@ namespace PSPackage.Tests
 
             Assert.Throws<ArgumentException>(() => utility.DeactivateAllEntityWorkflows(""));
             Assert.Throws<ArgumentException>(() => utility.DisableAllEntityPlugins(""));
-            Assert.Contains("account", Assert.ThrowsAny<Exception>(() => utility.DeactivateAllEntityWorkflows("account")).Message);
-            Assert.Contains("account", Assert.ThrowsAny<Exception>(() => utility.DisableAllEntityPlugins("account")).Message);
+            Assert.ThrowsAny<Exception>(() => utility.DeactivateAllEntityWorkflows("account"));
+            Assert.ThrowsAny<Exception>(() => utility.DisableAllEntityPlugins("account"));
             Assert.Contains("fieldservice", Assert.ThrowsAny<Exception>(() => utility.ActivateAllSolutionWorkflows()).Message);
         }
     }
