@@ -1,7 +1,6 @@
 // Stand-in for the organization server's query processing: answers QueryExpression and FetchXML
 // over the records held by CrmServiceClient, with joins, filters, aliases and paging.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

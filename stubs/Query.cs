@@ -1,6 +1,5 @@
 // Stand-in for the organization SDK's query classes (Microsoft.Xrm.Sdk.Query): QueryExpression,
 // FetchExpression and their parts, as PSPackage builds them.
-using System;
 using System.Collections;
 using System.Linq;
 
