@@ -471,12 +471,12 @@ namespace PSPackage.Upgrade
 
             if (relResult.Any())
             {
-                // Built after the primaries exist. Every project with a non-template booking is
-                // expected to have an entry; the indexer below throws if the header's project is
-                // missing.
+                // Built after the primaries exist. Bookings of a project without a primary (a
+                // template gets none) are left without a requirement.
                 Dictionary<EntityReference, crm.ResourceRequirement> projectPrimaryRequirements = allRequirements
                     .Where(r => r.msdyn_IsPrimary == true && r.msdyn_projectid != null)
                     .ToDictionary(req => req.msdyn_projectid);
+                relResult = relResult.Where(ent => projectPrimaryRequirements.ContainsKey((EntityReference)((AliasedValue)ent.Attributes["headerprojectid"]).Value)).ToList();
 
                 var bookingDetails = relResult.Select(ent =>
                 {

@@ -67,6 +67,8 @@ namespace PSPackage.Tests
             var (linkedHeader, linkedBooking) = Scripts.AddBooking(service, project, Guid.NewGuid());
             service.Add("msdyn_resourcerequirement_bookingheader", ("bookableresourcebookingheaderid", linkedHeader), ("msdyn_resourcerequirementid", requirement));
             var (header, booking) = Scripts.AddBooking(service, project, Guid.NewGuid());
+            var template = service.Add("msdyn_project", ("msdyn_subject", "Template"), ("msdyn_istemplate", true));
+            var (templateHeader, templateBooking) = Scripts.AddBooking(service, template, Guid.NewGuid());
 
             Scripts.Run(service, "1.1.0.61");
 
@@ -75,6 +77,8 @@ namespace PSPackage.Tests
             Assert.Equal(requirement, Scripts.RefId(service.Get("bookableresourcebooking", linkedBooking), "msdyn_resourcerequirement"));
             Assert.Equal(primary, Scripts.RefId(service.Get("bookableresourcebookingheader", header), "msdyn_resourcerequirement"));
             Assert.Equal(primary, Scripts.RefId(service.Get("bookableresourcebooking", booking), "msdyn_resourcerequirement"));
+            Assert.False(service.Get("bookableresourcebookingheader", templateHeader).Contains("msdyn_resourcerequirement"));
+            Assert.False(service.Get("bookableresourcebooking", templateBooking).Contains("msdyn_resourcerequirement"));
             var metadata = Assert.Single(service.All("msdyn_bookingsetupmetadata")).Id;
             Assert.Equal(metadata, Scripts.RefId(service.Get("bookableresourcebooking", booking), "msdyn_bookingsetupmetadataid"));
         }
