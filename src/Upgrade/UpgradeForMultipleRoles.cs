@@ -65,14 +65,13 @@ namespace PSPackage.Upgrade
 			});
 			taskRepo.UpdateMultiple(tasksToBeUpgraded);
 
-			// Despite its name, this map is keyed by task id and gives back the task record that
-			// the initializers read.
-			var projectIdsMap = nonLineTasks.ToDictionary(task => task.Id);
+			// Gives back, by task id, the task record that the initializers read.
+			var taskIdToTaskMap = nonLineTasks.ToDictionary(task => task.Id);
 
 			Log($"Retrieving Assignments of non line tasks to upgrade", TraceEventType.Information);
 			var taskAssignmentQuery = new crmquery.QueryExpression("msdyn_resourceassignment");
 			taskAssignmentQuery.ColumnSet = new crmquery.ColumnSet("msdyn_taskid");
-			var taskIdCondition = new crmquery.ConditionExpression("msdyn_taskid", crmquery.ConditionOperator.In, projectIdsMap.Keys.ToArray());
+			var taskIdCondition = new crmquery.ConditionExpression("msdyn_taskid", crmquery.ConditionOperator.In, taskIdToTaskMap.Keys.ToArray());
 			taskAssignmentQuery.Criteria.Conditions.Add(taskIdCondition);
 
 			var assignmentRepo = new ps.AssignmentRepository(this.OrganizationService);
@@ -94,7 +93,7 @@ namespace PSPackage.Upgrade
 			var lineTasksToBeCreated = new List<crm.ProjectTask>();
 			foreach (var taskId in taskIdToAssignmentsMap.Keys)
 			{
-				lineTasksToBeCreated.AddRange(this.InitializeLineTasksBasedOnAssignedResources(projectIdsMap[taskId], taskIdToAssignmentsMap[taskId].Count()));
+				lineTasksToBeCreated.AddRange(this.InitializeLineTasksBasedOnAssignedResources(taskIdToTaskMap[taskId], taskIdToAssignmentsMap[taskId].Count()));
 			}
 			Log($"Creating {lineTasksToBeCreated.Count()} child tasks based on assignments", TraceEventType.Information);
 			taskRepo.CreateMultiple(ref lineTasksToBeCreated);
@@ -123,7 +122,7 @@ namespace PSPackage.Upgrade
 			var linetasksForTasksWithNoAssignments = new List<crm.ProjectTask>();
 			foreach (var taskId in tasksWithNoAssignments)
 			{
-				linetasksForTasksWithNoAssignments.AddRange(this.InitializeLineTaskBasedOnRolesAndNumberOfResources(projectIdsMap[taskId]));
+				linetasksForTasksWithNoAssignments.AddRange(this.InitializeLineTaskBasedOnRolesAndNumberOfResources(taskIdToTaskMap[taskId]));
 			}
 			Log($"Creating {linetasksForTasksWithNoAssignments.Count()} child tasks based on roles and number of resources", TraceEventType.Information);
 			taskRepo.CreateMultiple(ref linetasksForTasksWithNoAssignments);

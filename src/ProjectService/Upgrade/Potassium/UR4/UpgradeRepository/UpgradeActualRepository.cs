@@ -33,8 +33,7 @@ namespace PSPackage.ProjectService.Upgrade.Potassium.UR4.UpgradeRepository
         }
 
         /// <summary>
-        /// Only Expense actuals count toward expense cost; the variable name says time, but the
-        /// filter is Expense.
+        /// Only Expense actuals count toward expense cost.
         /// </summary>
         public Dictionary<Guid, Money> GetProjectIdActualExpenseCostMap(Guid[] projectIds)
         {
@@ -42,8 +41,8 @@ namespace PSPackage.ProjectService.Upgrade.Potassium.UR4.UpgradeRepository
                 TransactionTypeDescriptor.Expense
             };
 
-            var allTimeActualsForProjectIds = RetrieveActualsForProjectIds(projectIds, transTypeList);
-            return UpgradeRepositoryHelper.GetProjectIdCostMap<crm.Actual>(allTimeActualsForProjectIds, getProjectId, getActualAmount);
+            var allExpenseActualsForProjectIds = RetrieveActualsForProjectIds(projectIds, transTypeList);
+            return UpgradeRepositoryHelper.GetProjectIdCostMap<crm.Actual>(allExpenseActualsForProjectIds, getProjectId, getActualAmount);
         }
 
         private Guid getProjectId(crm.Actual actual)
