@@ -37,8 +37,7 @@ namespace PSPackage
             var returnVal = "<importexportxml><entities>";
             foreach (string entityName in entityNames)
             {
-                var temp = $"<entity>{entityName}</entity>";
-                returnVal += temp;
+                returnVal += $"<entity>{entityName}</entity>";
             }
             returnVal += "</entities></importexportxml>";
             return returnVal;

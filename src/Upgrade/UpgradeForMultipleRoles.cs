@@ -157,7 +157,7 @@ namespace PSPackage.Upgrade
 			var nonLineTaskCondition = new crmquery.ConditionExpression("msdyn_islinetask", crmquery.ConditionOperator.NotEqual, true);
 			query.Criteria.Conditions.Add(nonLineTaskCondition);
 
-			if (projectId.HasValue && projectId.HasValue)
+			if (projectId.HasValue)
 			{
 				var projectIdCondition = new crmquery.ConditionExpression("msdyn_project", crmquery.ConditionOperator.Equal, projectId.Value);
 				query.Criteria.Conditions.Add(projectIdCondition);

@@ -54,7 +54,7 @@ namespace PSPackage.Upgrade
                     var entityCollection = new List<Entity>();
                     // Details are grouped by their header assignment so each header gets one
                     // contour built from all its slices.
-                    var groupedAssignmentDetails = assignmentDetails.Entities.ToLookup(x => x.GetAttributeValue<EntityReference>(Microsoft.Dynamics.ProjectService.Plugins.ResourceAssignmentDetail.Fields.msdyn_resourceassignmentId).Id);
+                    var groupedAssignmentDetails = assignmentDetails.Entities.ToLookup(x => x.GetAttributeValue<EntityReference>(ResourceAssignmentDetail.Fields.msdyn_resourceassignmentId).Id);
                     foreach (var group in groupedAssignmentDetails)
                     {
                         // msdyn_duration is read as minutes; for example a detail from 09:00 with
@@ -118,7 +118,6 @@ namespace PSPackage.Upgrade
 
             var fetchIndex = 1;
             var fetchCount = 5000;
-            var fetchXmlCopy = msdyn_resourceassignmentdetails_fetchXml;
             string cookie = string.Empty;
             string morerecord = string.Empty;
             bool more = true;
@@ -127,7 +126,7 @@ namespace PSPackage.Upgrade
             // service reports no more records.
             while (more)
             {
-                retrievedDetailList.Entities.AddRange(crmSvcClient.GetEntityDataByFetchSearchEC(fetchXmlCopy, fetchCount, fetchIndex++, cookie, out morerecord, out more).Entities);
+                retrievedDetailList.Entities.AddRange(crmSvcClient.GetEntityDataByFetchSearchEC(msdyn_resourceassignmentdetails_fetchXml, fetchCount, fetchIndex++, cookie, out morerecord, out more).Entities);
                 // The cookie returned here must go into the next call or the paging does not move
                 // forward.
                 cookie = morerecord;
@@ -162,14 +161,13 @@ namespace PSPackage.Upgrade
 
             var fetchIndex = 1;
             var fetchCount = 5000;
-            var fetchXmlCopy = msdyn_resourceassignmentdetails_fetchXml;
             string cookie = string.Empty;
             string morerecord = string.Empty;
             bool more = true;
             var retrievedDetailList = new EntityCollection();
             while (more)
             {
-                retrievedDetailList.Entities.AddRange(crmSvcClient.GetEntityDataByFetchSearchEC(fetchXmlCopy, fetchCount, fetchIndex++, cookie, out morerecord, out more).Entities);
+                retrievedDetailList.Entities.AddRange(crmSvcClient.GetEntityDataByFetchSearchEC(msdyn_resourceassignmentdetails_fetchXml, fetchCount, fetchIndex++, cookie, out morerecord, out more).Entities);
                 cookie = morerecord;
             }
 

@@ -281,7 +281,7 @@ namespace PSPackage.Upgrade
                 // same record.
                 var status = bookingStatusRepo.FindOrCreateStatusAndCommitType((int)OptionSetValueMappingStatus.committed, new OptionSetValue(192350001), null);
 
-                projectBsm = (crm.BookingSetupMetadata)(object)FindOrCreateProjectBookingSetupMetadata(status.ToEntityReference());
+                projectBsm = FindOrCreateProjectBookingSetupMetadata(status.ToEntityReference());
             }
 
             projectBSM = projectBsm.ToEntityReference();
