@@ -496,7 +496,7 @@ namespace PSPackage
                     LogicalName = "workflow",
                 },
                 State = new OptionSetValue(1),//Activated
-                Status = new OptionSetValue(2),
+                Status = new OptionSetValue((int)workflow_statuscode.Activated),
             };
             orgProxy.Execute(workflowSetStateRequest);
 
@@ -520,7 +520,7 @@ namespace PSPackage
                     LogicalName = "workflow",
                 },
                 State = new OptionSetValue(0),
-                Status = new OptionSetValue(1),
+                Status = new OptionSetValue((int)workflow_statuscode.Draft),
             };
             orgProxy.Execute(workflowSetStateRequest);
 
